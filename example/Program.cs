@@ -1,8 +1,6 @@
 /*
- * The host's part, as the game and its mod loader would play it: loads BottleShips as a component on
- * a game object, wakes the scene and the item database, fills and destroys a ballista, then damages a
- * ship and repairs it with the hammer away from any workbench, once with the materials and once
- * without.
+ * The host's part: loads BottleShips as the mod loader would, fills and destroys a ballista, then
+ * repairs a damaged ship away from any workbench, with and without the materials.
  */
 using System;
 using System.Linq;
@@ -45,10 +43,7 @@ public static class Program
     }
 }
 
-/// <summary>
-/// The game's prefabs, as the scene and item database hold them: inactive objects, which wake only
-/// in their copies.
-/// </summary>
+// The game's prefabs: inactive objects, which wake only in their copies.
 public sealed class World
 {
     public const string RepairCostWidget = "BottleShipsShipRepairCost";
@@ -86,7 +81,6 @@ public sealed class World
         return stack;
     }
 
-    /// <summary>The component is filled before it wakes, as a scene's saved values are.</summary>
     private static T Wake<T>(string name, Action<T> fill) where T : MonoBehaviour, new()
     {
         var gameObject = new GameObject(name);

@@ -1,7 +1,5 @@
 /*
- * What the patches in BottleShipsRules.cs decide, on the settings that BottleShipsPlugin binds: the
- * ballista capacity on every turret prefab, whether a ship can be removed, whether a turret takes
- * more ammo, and the stacked drop of a destroyed turret's ammo.
+ * What the patches in BottleShipsRules.cs decide, on the settings that BottleShipsPlugin binds.
  */
 using System;
 using UnityEngine;
@@ -10,10 +8,7 @@ namespace BottleShips
 {
     internal static class BottleShipsManager
     {
-        /// <summary>
-        /// Called from both the scene's and the item database's Awake: whichever wakes first finds
-        /// the other missing and leaves the prefabs to the second.
-        /// </summary>
+        // Called from both Awakes: the second to wake applies the defaults.
         internal static void ApplyDefaultsOrRetry()
         {
             if (ZNetScene.instance == null || ObjectDB.instance == null) return;
@@ -32,9 +27,6 @@ namespace BottleShips
 
         internal static bool CanReceiveConfiguredBallistaAmmo(Turret turret) => turret.GetAmmo() < BottleShipsPlugin.BallistaAmmoCapacity.Value;
 
-        /// <summary>
-        /// Only the owner drops, so the ammo is not dropped once per client.
-        /// </summary>
         internal static bool TryDropStackedBallistaAmmo(Turret turret)
         {
             var view = turret.GetComponent<ZNetView>();

@@ -1,7 +1,5 @@
 /*
- * The plug-in's start: the mod loader creates it, and Awake binds the settings, puts every Harmony
- * patch of this assembly on the game and starts the PathOfValheiman compatibility. OnDestroy takes
- * all of it off again.
+ * The start: binds the settings, patches the game and starts the PathOfValheiman compatibility.
  */
 using BepInEx;
 using BepInEx.Configuration;
@@ -10,10 +8,7 @@ using HarmonyLib;
 
 namespace BottleShips
 {
-    /// <summary>
-    /// A soft dependency, so the loader wakes PathOfValheiman first when it is there and the
-    /// compatibility finds its live instance.
-    /// </summary>
+    // The loader wakes PathOfValheiman first, so the compatibility finds its live instance.
     [BepInPlugin(PluginGuid, "BottleShips", "1.0.0")]
     [BepInDependency(PathOfValheimanCompat.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class BottleShipsPlugin : BaseUnityPlugin

@@ -1,9 +1,6 @@
 /*
- * A ship repaired with the hammer away from a crafting station, paid from the player's inventory:
- * BeginRepair checks the cost before the game's Repair runs, the station check is passed for that
- * piece alone, and FinishRepair takes the cost once the repair is done. The cost is a share of the
- * ship's build requirements, by its missing health; a text element on the HUD lists it while the
- * player hovers a damaged ship.
+ * Paid ship repair away from a crafting station: the cost, a share of the build requirements by the
+ * missing health, is checked before the repair, taken after it, and listed on the HUD.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -16,17 +13,11 @@ namespace BottleShips
     {
         private const string WidgetName = "BottleShipsShipRepairCost";
 
-        /// <summary>
-        /// Newest health per ship piece from the health-change RPC, which can be ahead of the
-        /// piece's own.
-        /// </summary>
+        // Newest health per ship piece from the health-change RPC.
         private static readonly Dictionary<WearNTear, float> Health = new Dictionary<WearNTear, float>();
         private static readonly Dictionary<Hud, Text> Widgets = new Dictionary<Hud, Text>();
         private static RepairAttempt _repairInProgress;
 
-        /// <summary>
-        /// One ship repair from its check to its payment; null when the hovered piece is no ship.
-        /// </summary>
         internal sealed class RepairAttempt
         {
             internal Player Player;
@@ -105,9 +96,6 @@ namespace BottleShips
 
         internal static void ClearHud(Hud hud) => Widgets.Remove(hud);
 
-        /// <summary>
-        /// The piece's WearNTear when the piece belongs to a ship, else null.
-        /// </summary>
         private static WearNTear ShipWearNTear(Piece piece) =>
             piece != null && piece.GetComponent<Ship>() != null ? piece.GetComponent<WearNTear>() : null;
 

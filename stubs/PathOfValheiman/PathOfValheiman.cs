@@ -1,8 +1,6 @@
 /*
- * Stand-in for the PathOfValheiman plug-in, which can't be had here: just the types and members that
- * BottleShips' compatibility reads through reflection. It reports its stats feature and the local
- * player's stats, repairs every other damaged piece after the player's repair, packs a ship into a
- * crate item and rebuilds the ship from it.
+ * Stand-in for the PathOfValheiman plug-in: the members BottleShips' compatibility reads, each doing
+ * its plain work.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -24,7 +22,7 @@ public class PathOfValheimanPlugin : BaseUnityPlugin
     private void OnDestroy() => _harmony.UnpatchAll("treextr.pathofvalheiman");
 }
 
-namespace Valheim.Api
+namespace Valheiman.Api
 {
     public static class Pov
     {
@@ -65,12 +63,10 @@ namespace PassiveTree
     public static class ShipCrate
     {
         private static readonly ItemDrop.ItemData Crate = new ItemDrop.ItemData { m_shared = { m_name = "$item_shipcrate" } };
+        // The crate being placed, set while the game rebuilds its ship.
         private static ItemDrop.ItemData placing;
 
-        /// <summary>
-        /// Turns the ship into a crate item in the player's inventory; the cargo drops where the
-        /// ship lay.
-        /// </summary>
+        // The cargo drops where the ship lay.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Pack(Player player, Piece piece, Ship ship)
         {
@@ -85,16 +81,6 @@ namespace PassiveTree
             player.GetInventory().AddItem(crate);
             Object.Destroy(ship.gameObject);
             return true;
-        }
-
-        /// <summary>Rebuilds the packed ship from the crate at the position.</summary>
-        public static Piece Place(ItemDrop.ItemData crate, Vector3 position)
-        {
-            placing = crate;
-            var piece = Object.Instantiate(ZNetScene.instance.GetPrefab(crate.m_customData["pt.pack.ship"]), position, Quaternion.identity).GetComponent<Piece>();
-            Created.Postfix(piece);
-            placing = null;
-            return piece;
         }
 
         public static class Created

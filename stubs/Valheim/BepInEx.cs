@@ -1,6 +1,5 @@
 /*
- * Stand-in for the BepInEx mod loader, which can't be had here: a plug-in registers itself in the
- * loader's table when it is created, its settings live in memory, and its log goes to the console.
+ * Stand-in for the BepInEx mod loader: plug-ins register when created; settings and log in memory.
  */
 using System;
 using System.Collections.Generic;
@@ -24,7 +23,6 @@ namespace BepInEx
         public string Name { get; }
     }
 
-    /// <summary>The real loader wakes a plug-in after those it depends on; this stand-in leaves the order to its host.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {

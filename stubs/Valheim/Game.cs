@@ -1,8 +1,6 @@
 /*
- * Stand-in for the game's own classes, which can't be had here: each method does the plain thing its
- * name says, on state kept in memory. A ZDO is a dictionary owned by this machine unless told
- * otherwise, and messages to the player go to the console. Methods that the plug-ins patch are never
- * inlined, so their patches run when the stand-in calls them.
+ * Stand-in for the game's own classes: each method does the plain thing its name says, in memory;
+ * patched methods are never inlined.
  */
 using System;
 using System.Collections.Generic;
@@ -277,7 +275,6 @@ public class Hud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrosshair(Player player, float bowDrawPercentage) => m_hoverName = player.GetHoveringPiece()?.m_name ?? "";
 
-    /// <summary>The game lets go of its HUD elements here; the stand-in holds none.</summary>
     private void OnDestroy()
     {
     }

@@ -1,7 +1,6 @@
 /*
- * Stand-in for the Unity engine, which can't be had here: game objects with components, Awake when a
- * component wakes on an active object, OnDestroy when its object is destroyed (at once, not at the
- * end of the frame), inactive objects as prefabs that Instantiate copies, and a text element.
+ * Stand-in for the Unity engine: game objects, components with Awake and OnDestroy, prefabs that
+ * Instantiate copies, and a text element.
  */
 using System.Collections.Generic;
 using System.Linq;

@@ -45,7 +45,6 @@ public class ZNetScene : MonoBehaviour
 
     private void Awake() => instance = this;
     private void OnDestroy() => instance = null;
-    public GameObject GetPrefab(string name) => m_prefabs.Find(prefab => prefab.name == name);
 }
 
 public class ObjectDB : MonoBehaviour

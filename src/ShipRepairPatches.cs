@@ -271,15 +271,15 @@ namespace BottleShips
         private static void Install(MethodInfo original, string name, bool prefix = false, bool finalizer = false, bool transpiler = false)
         {
             var patch = AccessTools.DeclaredMethod(typeof(PathOfValheimanCompat), name);
-            var priority = new HarmonyMethod(patch) { priority = prefix ? Priority.First : Priority.Last };
+            var harmonyMethod = new HarmonyMethod(patch) { priority = prefix ? Priority.First : Priority.Last };
             // Recorded before Patch runs, so a Patch that throws is still cleaned up by
             // RemovePatches.
             InstalledPatches.Add((original, patch));
             _harmony.Patch(original,
-                prefix: prefix ? priority : null,
-                postfix: prefix || finalizer || transpiler ? null : priority,
-                transpiler: transpiler ? priority : null,
-                finalizer: finalizer ? priority : null);
+                prefix: prefix ? harmonyMethod : null,
+                postfix: prefix || finalizer || transpiler ? null : harmonyMethod,
+                transpiler: transpiler ? harmonyMethod : null,
+                finalizer: finalizer ? harmonyMethod : null);
         }
 
         /// <summary>
